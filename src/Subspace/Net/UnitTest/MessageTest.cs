@@ -1,0 +1,6 @@
+namespace Subspace.Net.UnitTest
+{
+    class MessageTest
+    {
+    }
+}
