@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Binary;
 using Subspace.Net2.Random;
 
 namespace Subspace.Net2
@@ -56,6 +57,48 @@ namespace Subspace.Net2
                 key = k;
                 DoInit();
             }
+        }
+
+        public override void Encrypt(ref Message message)
+        {
+            if (message.Length > MAX_PACKET_SIZE) throw new InvalidOperationException("Max Packet Length for VIE Encrption is " + MAX_PACKET_SIZE);
+            if (Crypt(message, true))
+                message.Encrypt = true;
+        }
+
+        public override void Decrypt(ref Message message)
+        {
+            if (message.Length > MAX_PACKET_SIZE) throw new InvalidOperationException("Max Packet Length for VIE Encrption is " + MAX_PACKET_SIZE);
+            if (Crypt(message, false))
+                message.Encrypt = false;
+        }
+
+        /// <summary>
+        /// Chains each dword after the check byte(s) with the key stream and the previous
+        /// ciphertext dword; a short last dword is worked on as if padded with zeros.
+        /// </summary>
+        private bool Crypt(Message message, bool encrypting)
+        {
+            if (encrypt == false || key == 0 || BinaryPrimitives.ReadInt32LittleEndian(keyStream) == 0)
+                return false;
+
+            int O = message[0] == 0x00 ? 2 : 1;
+            byte[] data = new byte[MAX_PACKET_SIZE + 4];
+            message.ToArray().CopyTo(data, 0);
+
+            int K = key;
+            for (int i = 0; O + i * 4 < message.Length; i++)
+            {
+                Span<byte> dword = data.AsSpan(O + i * 4, 4);
+                int d = BinaryPrimitives.ReadInt32LittleEndian(dword);
+                int result = BinaryPrimitives.ReadInt32LittleEndian(keyStream.AsSpan(i * 4)) ^ K ^ d;
+                BinaryPrimitives.WriteInt32LittleEndian(dword, result);
+                K = encrypting ? result : d;
+            }
+
+            for (int i = O; i < message.Length; i++)
+                message[i] = data[i];
+            return true;
         }
 
         private unsafe void DoInit()

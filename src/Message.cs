@@ -127,6 +127,7 @@ namespace Subspace.Net2
         public byte this[int position]
         {
             get { return body[position]; }
+            set { body[position] = value; }
         }
 
         /// <summary>
@@ -356,7 +357,7 @@ namespace Subspace.Net2
             string s = GetString(offset);
             // A null at position 0 is not treated as a terminator here, but GetString has already
             // cut at the first null, so the result is the same.
-            int i = s.IndexOf("\0");
+            int i = s.IndexOf('\0');
             if (i > 0)
                 return s.Substring(0, i);
             else
@@ -370,7 +371,7 @@ namespace Subspace.Net2
             UTF8Encoding encoder = new UTF8Encoding();
             string s = encoder.GetString(body.ToArray(), offset, length);
             if (s.Contains("\0"))
-                return s.Substring(0, s.IndexOf("\0"));
+                return s.Substring(0, s.IndexOf('\0'));
             else
                 return s;
         }
