@@ -297,7 +297,7 @@ namespace Subspace.Net2
             msg.EraseStart( 2 );
             if (!_ChunkCurrent)
             {
-                _Chunk.Clear();
+                _Chunk = new Message();
                 _Chunk.Append(msg);
                 _ChunkCurrent = true;
                 return;
@@ -521,7 +521,17 @@ namespace Subspace.Net2
         /// <param name="msg"></param>
         public void SendChunk( Message msg )
         {
-            throw new NotImplementedException();
+            while (msg.Length > MAX_STREAM_PACKET_SIZE)
+            {
+                Message chunkMsg = new Message(new byte[] { 0x00, (byte)CoreFlag.CHUNK });
+                chunkMsg.Append(msg.GetRange(0, MAX_STREAM_PACKET_SIZE));
+                SendReliable(chunkMsg);
+                msg.EraseStart(MAX_STREAM_PACKET_SIZE);
+            }
+
+            Message chunkEnd = new Message(new byte[] { 0x00, (byte)CoreFlag.CHUNKEND });
+            chunkEnd.Append(msg);
+            SendReliable(chunkEnd);
         }
 
         public void SendStream( Message msg )
