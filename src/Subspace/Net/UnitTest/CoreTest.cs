@@ -32,11 +32,6 @@ namespace Subspace.Net.UnitTest
             return (client, server);
         }
 
-        private static byte[] Payload(int length)
-        {
-            return Enumerable.Range(0, length).Select(i => (byte)(i % 251 + 1)).ToArray();
-        }
-
         private static List<Message> Drain(Core core)
         {
             List<Message> all = new List<Message>();
@@ -151,20 +146,26 @@ namespace Subspace.Net.UnitTest
             }
         }
 
-        [Fact]
-        public void LongStreamArrivesWhole()
+        /// <summary>A message longer than one packet, sent by a client, reaches the server as one message.</summary>
+        private static void LongMessageArrivesWhole(Action<Core, Message> send)
         {
             var (client, server) = Connect(EncryptionType.VIE);
             using (client)
             using (server)
             {
-                byte[] data = Payload(Core.MAX_STREAM_PACKET_SIZE * 2 + 100);
-                client.SendStream(new Message(data));
+                byte[] data = Enumerable.Range(0, Core.MAX_STREAM_PACKET_SIZE * 2 + 100).Select(i => (byte)(i % 251 + 1)).ToArray();
+                send(client, new Message(data));
                 Exchange(client, server);
 
                 Assert.Equal(data, server.NextIn().ToArray());
                 Assert.Null(server.NextIn());
             }
+        }
+
+        [Fact]
+        public void LongStreamArrivesWhole()
+        {
+            LongMessageArrivesWhole((client, msg) => client.SendStream(msg));
         }
 
         [Fact]
@@ -199,17 +200,7 @@ namespace Subspace.Net.UnitTest
         [Fact]
         public void LongChunkArrivesAsOneMessage()
         {
-            var (client, server) = Connect(EncryptionType.VIE);
-            using (client)
-            using (server)
-            {
-                byte[] data = Payload(Core.MAX_STREAM_PACKET_SIZE * 2 + 100);
-                client.SendChunk(new Message(data));
-                Exchange(client, server);
-
-                Assert.Equal(data, server.NextIn().ToArray());
-                Assert.Null(server.NextIn());
-            }
+            LongMessageArrivesWhole((client, msg) => client.SendChunk(msg));
         }
 
         [Fact]
