@@ -29,7 +29,7 @@ namespace Subspace.Net.UnitTest
             Assert.Equal("rock", m.GetString(9));
             Assert.Equal("ab", m.GetStringNullTerminated(14));
             Assert.Equal(new byte[] { 0xAA, 0xBB }, m.GetRange(1, 2).ToArray());
-            Assert.StartsWith("01 aa bb 11 22 33 44 55 77 72 6f 63 6b 00 61 62 \n", m.ToString());
+            Assert.Equal("01 aa bb 11 22 33 44 55 77 72 6f 63 6b 00 61 62 \n", m.ToString());
 
             m.EraseStart(3);
             m.EraseEnd(7);
