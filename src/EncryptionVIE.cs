@@ -61,14 +61,12 @@ namespace Subspace.Net2
 
         public override void Encrypt(ref Message message)
         {
-            if (message.Length > MAX_PACKET_SIZE) throw new InvalidOperationException("Max Packet Length for VIE Encrption is " + MAX_PACKET_SIZE);
             if (Crypt(message, true))
                 message.Encrypt = true;
         }
 
         public override void Decrypt(ref Message message)
         {
-            if (message.Length > MAX_PACKET_SIZE) throw new InvalidOperationException("Max Packet Length for VIE Encrption is " + MAX_PACKET_SIZE);
             if (Crypt(message, false))
                 message.Encrypt = false;
         }
@@ -79,6 +77,7 @@ namespace Subspace.Net2
         /// </summary>
         private bool Crypt(Message message, bool encrypting)
         {
+            if (message.Length > MAX_PACKET_SIZE) throw new InvalidOperationException("Max Packet Length for VIE Encrption is " + MAX_PACKET_SIZE);
             if (encrypt == false || key == 0 || BinaryPrimitives.ReadInt32LittleEndian(keyStream) == 0)
                 return false;
 

@@ -12,10 +12,10 @@ namespace Subspace.Net.UnitTest
         /// <summary>Hands every datagram one Core queued to the other, as a caller's loop would.</summary>
         private static bool Pump(Core from, Core to)
         {
-            bool moved = false;
-            for (Message m; (m = from.NextOut()) != null; moved = true)
+            List<Message> sent = Drain(from);
+            foreach (Message m in sent)
                 to.NewMessage(new Message(m.ToArray()));
-            return moved;
+            return sent.Count > 0;
         }
 
         private static void Exchange(Core client, Core server)
