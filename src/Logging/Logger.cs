@@ -19,13 +19,11 @@ namespace Subspace.Net2.Logging
     public class Logger
     {
         /// <summary>
-        /// Off by default; while it stays false, Log writes nothing and file logs are neither
-        /// opened nor closed.
+        /// Off by default; while it stays false, Log writes nothing and file logs are not opened.
         /// </summary>
         public static bool LoggingEnabled = false;
         /// <summary>
-        /// Shared by all threads; Log locks on this list, but OpenLog and CloseLog modify it
-        /// without taking that lock.
+        /// Shared by all threads; Log, OpenLog and CloseLog lock on this list.
         /// </summary>
         private static List<LogPipe> logs = new List<LogPipe>();
 
@@ -134,7 +132,10 @@ namespace Subspace.Net2.Logging
             // Names are not checked for uniqueness; two pipes may share a name, and CloseLog then
             // removes only the first.
             LogPipe l = new LogPipe(name, writer, filter);
-            logs.Add(l);
+            lock (logs)
+            {
+                logs.Add(l);
+            }
         }
 
 
@@ -166,9 +167,7 @@ namespace Subspace.Net2.Logging
          */
         public static void CloseLog(String name)
         {
-            // With logging disabled, nothing is closed, so pipes opened while it was enabled stay
-            // open.
-            if (LoggingEnabled)
+            lock (logs)
             {
                 LogPipe remove = null;
                 foreach (LogPipe l in logs)

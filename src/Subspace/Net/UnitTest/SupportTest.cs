@@ -1,5 +1,7 @@
+using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Subspace.Net2;
 using Subspace.Net2.Logging;
 using Subspace.Net2.Random;
@@ -44,6 +46,47 @@ namespace Subspace.Net.UnitTest
             Assert.DoesNotContain("while off", text);
             Assert.DoesNotContain("debug", text);
             Assert.DoesNotContain("after close", text);
+        }
+
+        /// <summary>A writer whose Flush holds the logging thread until the test lets it go.</summary>
+        private class HeldWriter : StringWriter
+        {
+            public readonly ManualResetEventSlim Entered = new ManualResetEventSlim(), Released = new ManualResetEventSlim();
+
+            public override void Flush()
+            {
+                Entered.Set();
+                Released.Wait();
+            }
+        }
+
+        [Fact]
+        public void LoggerOpenAndCloseDuringAWriteLeaveItWhole()
+        {
+            HeldWriter held = new HeldWriter();
+            Logger.OpenLog("held", held, null);
+            Logger.LoggingEnabled = true;
+            try
+            {
+                foreach (Action change in new Action[] { () => Logger.OpenLog("other", new StringWriter(), null), () => Logger.CloseLog("other") })
+                {
+                    held.Entered.Reset();
+                    held.Released.Reset();
+                    Task log = Task.Factory.StartNew(() => Logger.Log('E', "SupportTest", "held"), TaskCreationOptions.LongRunning);
+                    held.Entered.Wait();
+                    Task other = Task.Factory.StartNew(change, TaskCreationOptions.LongRunning);
+                    other.Wait(300);
+                    held.Released.Set();
+                    log.Wait();
+                    other.Wait();
+                }
+            }
+            finally
+            {
+                Logger.LoggingEnabled = false;
+                held.Released.Set();
+                Logger.CloseLog("held");
+            }
         }
 
         [Fact]
