@@ -600,8 +600,8 @@ namespace Subspace.Net2
         /// <param name="length">Length of the string to put in the message</param>
         public void PushFixedLengthString(string val, int length)
         {
-            // Truncation and padding count UTF-16 chars, not bytes, so a string with non-ASCII
-            // characters can take more than length bytes in the message.
+            // Truncation and padding count UTF-16 chars; the encoded bytes are then cut to length,
+            // as a non-ASCII char takes more than one byte.
             if (val.Length >= length)
             {
                 val = val.Substring(0, length);
@@ -613,7 +613,7 @@ namespace Subspace.Net2
                 val = val.PadRight(length, '\0');
             }
 
-            body.AddRange(Encoding.UTF8.GetBytes(val));
+            body.AddRange(new ArraySegment<byte>(Encoding.UTF8.GetBytes(val), 0, length));
 
         }
 

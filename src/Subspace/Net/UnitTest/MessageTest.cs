@@ -49,6 +49,9 @@ namespace Subspace.Net.UnitTest
 
             m.EraseEnd(10);
             Assert.Equal(0, m.Length);
+
+            m.PushFixedLengthString("\u00e9", 3);
+            Assert.Equal(new byte[] { 0xC3, 0xA9, 0x00 }, m.ToArray());
         }
     }
 }
