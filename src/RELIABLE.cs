@@ -81,10 +81,10 @@ namespace Subspace.Net2
                 if (!reliableOut.ContainsKey(ackID))
                     return;
                 reliableOut.Remove(ackID);
-            }
 
-            if (inTransit > 0)
-                inTransit--;
+                if (inTransit > 0)
+                    inTransit--;
+            }
 
             if (inTransit == 0)
                 ReSend();
@@ -100,12 +100,12 @@ namespace Subspace.Net2
             lock (_lock_reliableOut)
             {
                 reliableOut[nextAckOut] = relMsg;
-            }
 
-            if (inTransit <= RELIABLE_TRANSIT)
-            {
-                inTransit++;
-                core.SendMsg(relMsg);
+                if (inTransit <= RELIABLE_TRANSIT)
+                {
+                    inTransit++;
+                    core.SendMsg(relMsg);
+                }
             }
 
             nextAckOut++;
