@@ -521,6 +521,7 @@ namespace Subspace.Net2
         /// <param name="msg"></param>
         public void SendChunk( Message msg )
         {
+            msg = msg.Copy();
             while (msg.Length > MAX_STREAM_PACKET_SIZE)
             {
                 Message chunkMsg = new Message(new byte[] { 0x00, (byte)CoreFlag.CHUNK });
@@ -536,6 +537,7 @@ namespace Subspace.Net2
 
         public void SendStream( Message msg )
         {
+            msg = msg.Copy();
             uint size = (uint)msg.Length;
            
 
