@@ -187,13 +187,13 @@ namespace Subspace.Net2
             if (Mode == ConnectionMode.CLIENT)
                 throw new InvalidOperationException("Recieved Connection in Client Mode.");
 
-            if (msg[6] == 0x11 || msg[6] == 0x10 || msg[6] == 0x01)
+            if (msg[6] == (byte)ClientFlag.Continuum || msg[6] == 0x10 || msg[6] == (byte)ClientFlag.VIE)
             {
                 ClearBuffers();
                 SendRawMessage(encryption.GenerateServerResponse(msg));
                 state = ConnectionState.READY;
             }
-            else if (msg[6] != 0x00)
+            else if (msg[6] != (byte)ClientFlag.None)
             {
                 Console.WriteLine(msg.ToString());
                 Console.WriteLine("Unrecognised Encryption. Ignoring Conection. Does your server have multiple IP addresses, you must bind to just one.");
@@ -243,7 +243,7 @@ namespace Subspace.Net2
         {
             uint requestTimeMS = msg.UInt32LE(2);
 
-            byte[] ary = new byte[] { 0x00, 0x06 };
+            byte[] ary = new byte[] { 0x00, (byte)CoreFlag.SYNCACK };
             Message response = new Message(ary);
             response.PushDWord(requestTimeMS); // server asked us to send it back
             response.PushDWord(TimerAccurate.GetTickCount() / 10); // our time under new sync protocol

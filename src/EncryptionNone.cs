@@ -18,7 +18,7 @@ namespace Subspace.Net2
         public override Message GenerateLogin()
         {
             Message msg = new Message(new byte[8]);
-            msg[1] = 0x01; //OPCode
+            msg[1] = (byte)CoreFlag.CONN; //OPCode
             msg[6] = (byte) flag;  //client byte
 
             return msg;
@@ -29,7 +29,7 @@ namespace Subspace.Net2
             int key = (int)receivedMessage.UInt32LE(2);
 
             Message msg = new Message(new byte[2]);
-            msg[1] = 0x02; //OPCode
+            msg[1] = (byte)CoreFlag.CONNACK; //OPCode
             Console.WriteLine("Recieved key: {0} ", key);
             msg.PushDWord((uint)key);
 

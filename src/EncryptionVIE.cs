@@ -24,7 +24,7 @@ namespace Subspace.Net2
         public override Message GenerateLogin()
         {
             Message msg = new Message(new byte[2]);
-            msg[1] = 0x01; //OPCode
+            msg[1] = (byte)CoreFlag.CONN; //OPCode
             MersenneTwister mt = new MersenneTwister((uint)Environment.TickCount); //seed it
             key = mt.Next();
             if (key > 0) key = -key;
@@ -40,7 +40,7 @@ namespace Subspace.Net2
             DoInit();
 
             Message msg = new Message(new byte[2]);
-            msg[1] = 0x02; //OPCode
+            msg[1] = (byte)CoreFlag.CONNACK; //OPCode
             msg.PushDWord((uint)key);
             return msg;
         }

@@ -50,7 +50,7 @@ namespace Subspace.Net2
 
             msg.EraseStart(6);
 
-            Message ackMsg = new Message(new byte[] { 0x00, 0x04 });
+            Message ackMsg = new Message(new byte[] { 0x00, (byte)CoreFlag.RELIABLEACK });
             ackMsg.PushDWord(msgnum);
             core.SendMsg(ackMsg);
 
@@ -92,7 +92,7 @@ namespace Subspace.Net2
 
         public void SendReliable(Message msg)
         {
-            Message relMsg = new Message(new byte[]{ 0x00, 0x03 });
+            Message relMsg = new Message(new byte[]{ 0x00, (byte)CoreFlag.RELIABLE });
             relMsg.TimeSent = TimerAccurate.GetTickCount();
             relMsg.PushDWord(nextAckOut);
             relMsg.Append(msg);
