@@ -243,8 +243,7 @@ namespace Subspace.Net2
         {
             uint requestTimeMS = msg.UInt32LE(2);
 
-            byte[] ary = new byte[] { 0x00, (byte)CoreFlag.SYNCACK };
-            Message response = new Message(ary);
+            Message response = new Message(new byte[] { 0x00, (byte)CoreFlag.SYNCACK });
             response.PushDWord(requestTimeMS); // server asked us to send it back
             response.PushDWord(TimerAccurate.GetTickCount() / 10); // our time under new sync protocol
             if (state == ConnectionState.READY)
@@ -341,8 +340,7 @@ namespace Subspace.Net2
         /// <param name="msg">message to recieve</param>
         private void StreamCancel(Message msg)
         {
-            byte[] b = new byte[] { 0x00, (byte)CoreFlag.STREAMCANCELACK };
-            Message ack = new Message(b);
+            Message ack = new Message(new byte[] { 0x00, (byte)CoreFlag.STREAMCANCELACK });
             SendReliable(ack);
 
             _StreamCount = 0;
@@ -369,7 +367,7 @@ namespace Subspace.Net2
             while (offset < msg.Length)
             {
                 //the first byte of a message is the length of the message
-                int size = (int)msg[offset];
+                int size = msg[offset];
 
                 //stop if the stated length runs past the end of the cluster
                 if (size > msg.Length - offset - 1)
@@ -483,8 +481,7 @@ namespace Subspace.Net2
 
         public void SendSync()
         {
-            byte[] ary = new byte[] { 0x00, (byte) CoreFlag.SYNC };
-            Message msg = new Message(ary);
+            Message msg = new Message(new byte[] { 0x00, (byte) CoreFlag.SYNC });
             msg.PushDWord( TimerAccurate.GetTickCount() / 10 );
             msg.PushDWord( _packetsOut + 1 );
             msg.PushDWord( _packetsIn );
@@ -494,7 +491,6 @@ namespace Subspace.Net2
 
         public void SendDisconnect( )
         {
-            byte[] ary = new byte[] { 0x00, (byte) CoreFlag.DISCONNECT };
             lock (_lock_In)
             {
                 In.Clear( );
@@ -505,7 +501,7 @@ namespace Subspace.Net2
                 Out.Clear( );
             }
 
-            Message disc = new Message(ary);
+            Message disc = new Message(new byte[] { 0x00, (byte) CoreFlag.DISCONNECT });
             SendMsg(disc);
             state = ConnectionState.CLOSE;
         }
@@ -545,8 +541,7 @@ namespace Subspace.Net2
             {
                 while (msg.Length > MAX_STREAM_PACKET_SIZE)
                 {
-                    byte[] ary = new byte[] { 0x00, (byte)CoreFlag.STREAM };
-                    Message streamMsg = new Message(ary);
+                    Message streamMsg = new Message(new byte[] { 0x00, (byte)CoreFlag.STREAM });
                     streamMsg.PushDWord(size);
                     streamMsg.Append(msg.GetRange(0, MAX_STREAM_PACKET_SIZE));
                     SendReliable(streamMsg);
@@ -555,8 +550,7 @@ namespace Subspace.Net2
                 
             }
 
-            byte[] ary2 = new byte[] { 0x00, (byte)CoreFlag.STREAM };
-            Message finalPacket = new Message(ary2);
+            Message finalPacket = new Message(new byte[] { 0x00, (byte)CoreFlag.STREAM });
             finalPacket.PushDWord(size);
             finalPacket.Append(msg);
             SendReliable(finalPacket);
@@ -564,8 +558,7 @@ namespace Subspace.Net2
 
         public void SendStreamCancel()
         {
-            byte[] ary = new byte[] { 0x00, (byte) CoreFlag.STREAMCANCEL };
-            Message msg = new Message(ary);
+            Message msg = new Message(new byte[] { 0x00, (byte) CoreFlag.STREAMCANCEL });
             SendReliable(msg);
         }
 

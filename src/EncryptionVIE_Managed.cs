@@ -69,7 +69,6 @@ namespace Subspace.Net2
                 return;
 
             int K = key;
-            int C = 0;
             int O = 0;
         
             if (0 == K || keyStreamMessage.Int32LE(0) == 0)
@@ -83,7 +82,7 @@ namespace Subspace.Net2
                 int N = (message.Length - 2) / 4 + 1;
                 for (int i = 0; i < N; ++i)
                 {
-                    K = message.Int32LE(O + i * 4) ^ keyStreamMessage.Int32LE(C + i * 4) ^ K;
+                    K = message.Int32LE(O + i * 4) ^ keyStreamMessage.Int32LE(i * 4) ^ K;
                     message.UpdateInt32LE(K, O + i * 4);
                 }
             }
@@ -94,7 +93,7 @@ namespace Subspace.Net2
                 int N = (message.Length - 1) / 4 + 1;
                 for (int i = 0; i < N; ++i)
                 {
-                    K = message.Int32LE(O + i * 4) ^ keyStreamMessage.Int32LE(C + i * 4) ^ K;
+                    K = message.Int32LE(O + i * 4) ^ keyStreamMessage.Int32LE(i * 4) ^ K;
                     message.UpdateInt32LE(K, O + i * 4);
                 }
             }
@@ -108,10 +107,7 @@ namespace Subspace.Net2
             if (encrypt == false)
                 return;
 
-            byte[] payload = message.ToArray();
-
             int K = key;
-            int C = 0;
             int O = 0;
                         
             if (0 == K || keyStreamMessage.Int32LE(0) == 0)
@@ -122,11 +118,11 @@ namespace Subspace.Net2
             {
                 O = 2;
                 // decrypt dwords
-                int N = (payload.Length - 2) / 4 + 1;
+                int N = (message.Length - 2) / 4 + 1;
                 for (int i = 0; i < N; ++i)
                 {
                     int d = message.Int32LE(O + i * 4);
-                    message.UpdateInt32LE(keyStreamMessage.Int32LE(C + i * 4) ^ K ^ d, O + i * 4);
+                    message.UpdateInt32LE(keyStreamMessage.Int32LE(i * 4) ^ K ^ d, O + i * 4);
                     K = d;
                 }
             }
@@ -134,11 +130,11 @@ namespace Subspace.Net2
             {
                 O = 1;
                 // decrypt dwords
-                int N = (payload.Length - 1) / 4 + 1;
+                int N = (message.Length - 1) / 4 + 1;
                 for (int i = 0; i < N; ++i)
                 {
                     int d = message.Int32LE(O + i * 4);
-                    message.UpdateInt32LE(keyStreamMessage.Int32LE(C + i * 4) ^ K ^ d, O + i * 4);
+                    message.UpdateInt32LE(keyStreamMessage.Int32LE(i * 4) ^ K ^ d, O + i * 4);
                     K = d;
                 }
             }

@@ -31,8 +31,7 @@ namespace Subspace.Net2
         /// </summary>
         public Message(int size)
         {
-            byte[] b = new byte[size];
-            body = new List<byte>(b);
+            body = new List<byte>(new byte[size]);
         }
 
         public Message(IEnumerable<byte> content)
@@ -49,8 +48,7 @@ namespace Subspace.Net2
         public Message GetRange(int start, int length)
         {
             // Throws if start or length run past the end, unlike GetFixedBytes, which pads.
-            Message r = new Message(body.GetRange(start, length));
-            return r;
+            return new Message(body.GetRange(start, length));
         }
 
         /// <summary>
@@ -60,8 +58,7 @@ namespace Subspace.Net2
         {
             // The byte list is snapshotted to an array, so later edits to either message never
             // affect the other.
-            byte[] bytes = body.ToArray();
-            Message m = new Message(bytes);
+            Message m = new Message(body.ToArray());
             // TimeSent is carried over while Encrypt is not; the copy always starts with Encrypt
             // set to true.
             m.timeSent = this.timeSent;
@@ -462,7 +459,7 @@ namespace Subspace.Net2
         /// </summary>
         public void UpdateUInt32LE(UInt32 val, int index)
         {
-            byte[] bytes = DataConverter.GetBytesLE((uint)val);
+            byte[] bytes = DataConverter.GetBytesLE(val);
             if (index < body.Count)
                 body[index] = bytes[0];
             if (index + 1 < body.Count)

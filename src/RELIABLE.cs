@@ -46,7 +46,7 @@ namespace Subspace.Net2
 
         public void New(Message msg)
         {
-            uint msgnum = (uint)msg.UInt32LE(2);
+            uint msgnum = msg.UInt32LE(2);
 
             msg.EraseStart(6);
 
