@@ -20,7 +20,7 @@ namespace Subspace.Net2
         private object _lock_Out = new object();
         private volatile uint _packetsIn = 0;
         private volatile uint _packetsOut = 0;
-        private uint _remote_time, _local_time, _server_offset_time;
+        private uint _request_time, _reply_time, _server_offset_time;
         private ConnectionState state;
         public readonly ConnectionMode Mode;
         private Encryption encryption;
@@ -267,13 +267,13 @@ namespace Subspace.Net2
             uint localTime = TimerAccurate.GetTickCount( );
 
             //calculate round time
-            _remote_time = msg.UInt32LE(2) * 10;
-            _local_time = msg.UInt32LE(6) * 10;
-            uint rt = ( localTime - _remote_time );
+            _request_time = msg.UInt32LE(2) * 10;
+            _reply_time = msg.UInt32LE(6) * 10;
+            uint rt = ( localTime - _request_time );
 
             //calculate the server time offset
-            //(local time at request + local time at received) / 2 - local time now
-            _server_offset_time = _local_time + (rt / 2) - localTime;
+            //remote time at reply + half the round time - local time now
+            _server_offset_time = _reply_time + (rt / 2) - localTime;
 
             Console.WriteLine("SyncAck: Round Time: {0}  Offset Time: {1}\n", rt, _server_offset_time);
         }

@@ -106,13 +106,13 @@ namespace Subspace.Net2
             if (K == 0)
                 return;
 
-            fixed (byte* Key = keyStream)
+            fixed (byte* keyStreamBytes = keyStream)
             {
-                ushort* KeyS = (ushort*)Key;
+                ushort* keyStreamWords = (ushort*)keyStreamBytes;
                 prng.seed((uint)K);
                 for (int i = 0; i < 260; i++)
                 {
-                    KeyS[i] = prng.getNextE();
+                    keyStreamWords[i] = prng.getNextE();
                 }
             }
 

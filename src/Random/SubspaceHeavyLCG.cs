@@ -11,8 +11,9 @@ namespace Subspace.Net2.Random
     [System.CLSCompliant(false)]
     public class SubspaceHeavyLCG
     {
-        private const uint KSGSCD = 127773;
-        private const uint KSGSCM = 2202930015;
+        // 0x7fffffff / 16807; its reciprocal, scaled by 2^48, divides by a multiply and a shift
+        private const uint DIVISOR = 127773;
+        private const uint DIVISOR_RECIPROCAL = 2202930015;
         private uint s;
 
         public SubspaceHeavyLCG()
@@ -32,9 +33,9 @@ namespace Subspace.Net2.Random
         public ushort getNextE()
         {
             uint i = s;
-            s = (uint)(int)((long)((ulong) i * KSGSCM) >> 48);
+            s = (uint)(int)((long)((ulong) i * DIVISOR_RECIPROCAL) >> 48);
             s = (s >> 31) + s;
-            s = i % KSGSCD * 16807 - s * 2836 + 123;
+            s = i % DIVISOR * 16807 - s * 2836 + 123;
             if ((int)s <= 0) s += 0x7fffffff;
             return (ushort)s;
         }
